@@ -51,11 +51,11 @@ namespace ExtractionTweaks
             }
             var condition = Plugin.PodCondition.Value;
             var count = condition == DropPodCondition.Vanilla ? 0 : Left(condition);
-            var safety = Plugin.KillModeSafetySeconds.Value;
             string reason = count > 0 ? null
                 : condition == DropPodCondition.Vanilla ? "condition set back to Vanilla" : $"{condition} met";
             if (reason == null && condition == DropPodCondition.KillRemainingEnemies)
             {
+                var safety = Plugin.KillModeSafetySeconds.Value;
                 if (count < left)
                 {
                     left = count;

@@ -9,8 +9,7 @@ namespace UnityEngine
 {
     public enum HideFlags
     {
-        None = 0,
-        HideAndDontSave = 61,
+        HideAndDontSave,
     }
 
     public class Object

@@ -78,6 +78,8 @@ public class ExtractionTweaksTests
     [Fact]
     public void AnEditedFileIsReloadedAndAFailedReloadRetried()
     {
+        // The runner that ticks the reload outlives a new level.
+        Object.LoadLevel();
         Edit("KillModeSafetySeconds", "7");
         RunUntil(() => Plugin.KillModeSafetySeconds.Value == 7);
         Edit("KillModeSafetySeconds", "seven");
