@@ -135,8 +135,8 @@ namespace BepInEx.Configuration
             {
                 var line = raw.Trim();
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line[1..^1];
-                else if (!line.StartsWith("#") && line.Contains('='))
-                    values[(section, line[..line.IndexOf('=')].Trim())] = line[(line.IndexOf('=') + 1)..].Trim();
+                else if (!line.StartsWith("#") && line.Split('=', 2) is [var key, var value])
+                    values[(section, key.Trim())] = value.Trim();
             }
             foreach (var entry in entries)
                 if (values.TryGetValue((entry.Section, entry.Key), out var text)) entry.SetSerializedValue(text);

@@ -53,12 +53,11 @@ public class EnemySpawner : MonoBehaviour
         for (int i = 0; i < 5; i++) Spawn(EEnemyKind.Bug);
     }
 
-    public Enemy Spawn(EEnemyKind kind)
+    public void Spawn(EEnemyKind kind)
     {
         var enemy = new GameObject(kind.ToString()).AddComponent<Enemy>();
         enemy.Kind = kind;
         enemies.Add(enemy);
-        return enemy;
     }
 }
 
