@@ -346,11 +346,11 @@ namespace ExtractionTweaks
         public static void KillAllEnemies(string reason = "extraction")
         {
             var list = LiveEnemies(out var from);
-            int killed = 0, failed = 0;
+            int killed = 0, failed = 0, thrown = 0;
             foreach (var e in list)
             {
                 try { if (Kill(e)) killed++; else failed++; }
-                catch (Exception ex) { if (failed++ == 0) Plugin.Logger.LogError($"Kill failed: {ex}"); }
+                catch (Exception ex) { failed++; if (thrown++ == 0) Plugin.Logger.LogError($"Kill failed: {ex}"); }
             }
             Plugin.Logger.LogInfo($"Kill all [{reason}] ({from}): {list.Count} found, {killed} killed, {failed} survived/failed");
         }
