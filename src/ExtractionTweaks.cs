@@ -282,14 +282,14 @@ namespace ExtractionTweaks
             from = "none";
             try
             {
-                var il2 = GetEnemySpawner()?.enemies;
+                var spawnerList = GetEnemySpawner()?.enemies;
                 // An empty spawner list falls back to a scene search instead of being taken as "no
                 // enemies".
-                if (il2 != null && il2.Count > 0)
+                if (spawnerList != null && spawnerList.Count > 0)
                 {
                     // Enemies are copied into a separate list, so the filter and the kills never
                     // iterate the spawner's own collection.
-                    for (int i = 0; i < il2.Count; i++) list.Add(il2[i]);
+                    for (int i = 0; i < spawnerList.Count; i++) list.Add(spawnerList[i]);
                     from = "spawner list";
                 }
                 else
